@@ -10,7 +10,14 @@ namespace BeamCheckerCommercial
     {
         internal const string ProductName = "BeamChecker Pro";
         internal const string AppVersion = "1.2.0 RC8";
-        internal const string ServerOrigin = "https://licenses.vendor.example";
+        /// <summary>
+        /// The setting BEAMCHECKER_SERVER_ORIGIN, when set, points the launcher at another licensing
+        /// service, such as a local stand-in.
+        /// </summary>
+        internal static string ServerOrigin
+        {
+            get { return Environment.GetEnvironmentVariable("BEAMCHECKER_SERVER_ORIGIN") ?? "https://licenses.vendor.example"; }
+        }
 
         /// <summary>
         /// Returns a stable per-machine id shaped as four dash-separated groups of five upper-case
