@@ -15,6 +15,7 @@ namespace BeamChecker.Tests
         private readonly Installation installation;
         private readonly string machineId = ProductIdentity.GetMachineId();
         private readonly string publicKey = ProductIdentity.ReadEmbeddedText("BeamChecker.OnlinePublicKey");
+        private readonly OnlineActivationRecord saved = new OnlineActivationRecord { DeviceToken = "TOKEN", Lease = "payload.signature" };
 
         public OnlineLicensingTests(Installation installation)
         {
@@ -41,8 +42,6 @@ namespace BeamChecker.Tests
         [Fact]
         public void CheckOfASavedRecordIsRefusedAsNotAuthorised()
         {
-            OnlineActivationRecord saved = new OnlineActivationRecord { DeviceToken = "TOKEN", Lease = "payload.signature" };
-
             OnlineOperationResult result = OnlineLicenseClient.Check(saved, machineId, publicKey);
 
             Assert.False(result.Success);
@@ -54,8 +53,6 @@ namespace BeamChecker.Tests
         public void NoServiceListeningIsATemporaryNetworkFailure()
         {
             Environment.SetEnvironmentVariable("BEAMCHECKER_SERVER_ORIGIN", "http://127.0.0.1:" + Installation.FreePort());
-            OnlineActivationRecord saved = new OnlineActivationRecord { DeviceToken = "TOKEN", Lease = "payload.signature" };
-
             OnlineOperationResult result = OnlineLicenseClient.Check(saved, machineId, publicKey);
 
             Assert.False(result.Success);
