@@ -32,7 +32,7 @@ namespace BeamCheckerCommercial
             BackColor = Color.FromArgb(244, 247, 251);
             Font = new Font("Segoe UI", 9);
 
-            Controls.Add(NewLabel("BeamChecker Pro", 26, 18, 575, 36, 20, FontStyle.Bold, Color.FromArgb(20, 45, 76)));
+            Controls.Add(NewLabel(ProductIdentity.ProductName, 26, 18, 575, 36, 20, FontStyle.Bold, Color.FromArgb(20, 45, 76)));
             Controls.Add(NewLabel("Secure online licence activation", 28, 57, 560, 24, 10, FontStyle.Regular, Color.FromArgb(75, 91, 110)));
 
             Panel panel = new Panel { Left = 24, Top = 94, Width = 582, Height = 350, BackColor = Color.White };

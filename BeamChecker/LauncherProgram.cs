@@ -36,7 +36,7 @@ namespace BeamCheckerCommercial {
                 Directory.CreateDirectory(DataDirectory);
                 publicKey = ProductIdentity.ReadEmbeddedText("BeamChecker.OnlinePublicKey");
             } catch (Exception ex) {
-                MessageBox.Show("BeamChecker installation is incomplete.\r\n\r\n" + ex.Message, "BeamChecker Pro", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show("BeamChecker installation is incomplete.\r\n\r\n" + ex.Message, ProductIdentity.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return 2;
             }
             if (args.Length == 2 && EqualsArg(args[0], "--online-self-test-file")) {
@@ -57,10 +57,10 @@ namespace BeamCheckerCommercial {
             // the whole run and a second launcher sees created as false.
             instanceMutex = new Mutex(true, "Local\\BeamCheckerPro_" + machineId.Replace("-", string.Empty), out created);
             if (!created) {
-                MessageBox.Show("BeamChecker Pro is already running on this computer.", "BeamChecker Pro", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                MessageBox.Show("BeamChecker Pro is already running on this computer.", ProductIdentity.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return 7;
             }
-            WriteLauncherLog("INFO", "Launcher 1.2.0 RC8 started for machine " + machineId + ".");
+            WriteLauncherLog("INFO", "Launcher " + ProductIdentity.AppVersion + " started for machine " + machineId + ".");
             string message = null;
             OnlineActivationRecord saved;
             string storeError;
@@ -222,7 +222,7 @@ namespace BeamCheckerCommercial {
                 }
             } catch (Exception ex) {
                 WriteLauncherLog("ERROR", "Engine launch failed: " + ex);
-                MessageBox.Show("BeamChecker could not start.\r\n\r\n" + ex.Message, "BeamChecker Pro", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show("BeamChecker could not start.\r\n\r\n" + ex.Message, ProductIdentity.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return 3;
             } finally {
                 try {
@@ -293,7 +293,7 @@ namespace BeamCheckerCommercial {
             try {
                 report.AppendLine("BeamChecker Pro Diagnostics");
                 report.AppendLine("Generated: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss zzz"));
-                report.AppendLine("Launcher: 1.2.0 RC8");
+                report.AppendLine("Launcher: " + ProductIdentity.AppVersion);
                 report.AppendLine("Licensing service: https://licenses.vendor.example");
                 report.AppendLine("Machine ID: " + machineId);
                 report.AppendLine("Windows: " + Environment.OSVersion.VersionString);
