@@ -67,7 +67,7 @@ namespace BeamCheckerCommercial
             panel.Controls.Add(pasteButton);
 
             activateButton = NewButton("Activate Online", 20, 244, 160, 40, true);
-            activateButton.Click += new EventHandler(ActivateClicked);
+            activateButton.Click += ActivateClicked;
             panel.Controls.Add(activateButton);
             Button exitButton = NewButton("Exit", 190, 244, 100, 40, false);
             exitButton.Click += delegate
@@ -115,13 +115,13 @@ namespace BeamCheckerCommercial
             // The network call runs on a pool thread so the dialog keeps painting; only the result
             // is marshalled back with BeginInvoke, because controls may only be touched on the UI
             // thread.
-            ThreadPool.QueueUserWorkItem(new WaitCallback(delegate
+            ThreadPool.QueueUserWorkItem(delegate
             {
                 OnlineOperationResult result = OnlineLicenseClient.Activate(enteredKey, machineId, publicKey);
                 // If the form's handle is gone by the time activation returns, BeginInvoke throws;
                 // the catch drops the result so the pool thread does not crash the process.
                 try { BeginInvoke(new Action(delegate { ActivationFinished(result); })); } catch { }
-            }));
+            });
         }
 
         private void ActivationFinished(OnlineOperationResult result)
