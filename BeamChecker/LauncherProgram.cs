@@ -274,17 +274,17 @@ namespace BeamCheckerCommercial {
 
         private static int WriteOnlineSelfTest(string outputPath, string publicKey) {
             StringBuilder report = new StringBuilder();
-            string error;
-            bool signaturesOk = OnlineLicenseClient.TestServerPublicKey(publicKey, out error);
-            report.AppendLine(error);
+            string message;
+            bool publicKeyOk = OnlineLicenseClient.TestServerPublicKey(publicKey, out message);
+            report.AppendLine(message);
             // The store self-test writes its scratch file beside the report, so the live
             // activation store is not touched.
             string storePath = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(outputPath)), "online_activation_store_selftest.dat");
-            bool storeOk = OnlineActivationStore.SelfTest(storePath, out error);
-            report.AppendLine(error);
+            bool storeOk = OnlineActivationStore.SelfTest(storePath, out message);
+            report.AppendLine(message);
             File.WriteAllText(outputPath, report.ToString(), Encoding.UTF8);
             // Returns 10 if either the key test or the store test fails.
-            return signaturesOk && storeOk ? 0 : 10;
+            return publicKeyOk && storeOk ? 0 : 10;
         }
 
         private static int WriteDiagnostics(string outputPath, string machineId, string publicKey) {
@@ -341,16 +341,16 @@ namespace BeamCheckerCommercial {
                     report.AppendLine("Engine file " + file + ": " + (File.Exists(Path.Combine(runtimeDirectory, file)) ? "OK" : "MISSING"));
                 }
 
-                using (Process p = Process.Start(new ProcessStartInfo(Path.Combine(runtimeDirectory, "node.exe"), "--version") {
+                using (Process process = Process.Start(new ProcessStartInfo(Path.Combine(runtimeDirectory, "node.exe"), "--version") {
                     UseShellExecute = false,
                     CreateNoWindow = true,
                     RedirectStandardOutput = true
                 })) {
-                    string nodeVersion = p.StandardOutput.ReadToEnd().Trim();
+                    string nodeVersion = process.StandardOutput.ReadToEnd().Trim();
                     // Output is read to the end before waiting, so a full pipe cannot stall the
                     // child; the wait is capped at 10 seconds.
-                    p.WaitForExit(10000);
-                    report.AppendLine("Bundled planner runtime: " + nodeVersion + " (exit " + p.ExitCode + ")");
+                    process.WaitForExit(10000);
+                    report.AppendLine("Bundled planner runtime: " + nodeVersion + " (exit " + process.ExitCode + ")");
                 }
 
                 report.AppendLine("Diagnostics result: " + (foundAcad == null ? "ACTION REQUIRED" : "PASS"));
@@ -422,7 +422,7 @@ namespace BeamCheckerCommercial {
                 aes.Padding = PaddingMode.PKCS7;
                 // Decryption starts after the 16-byte IV prefix; a wrong key or damaged data
                 // surfaces as a CryptographicException from the PKCS7 padding check.
-                using (var input = new MemoryStream(encrypted, 16, encrypted.Length - 16))
+                using (var input = new MemoryStream(encrypted, iv.Length, encrypted.Length - iv.Length))
                 using (var crypto = new CryptoStream(input, aes.CreateDecryptor(), CryptoStreamMode.Read))
                 using (var decrypted = new MemoryStream()) {
                     crypto.CopyTo(decrypted);
